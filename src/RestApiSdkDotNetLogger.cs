@@ -238,6 +238,7 @@ namespace S4RestAPI
                                 } catch (Exception e)
                                 {
                                     LogMessage("Unable to roll log. Reason: " + e.Message);
+                                    return;
                                 }
                                 using (StreamWriter fw = new StreamWriter(fileName))
                                 {

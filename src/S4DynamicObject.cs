@@ -437,14 +437,16 @@ public class S4DynamicObject: DynamicObject, IEnumerable
             // the members return.
             var clone = (JObject)_jObject.DeepClone();
             // Responses that carry a "result" array get each entry masked. Other top-level fields
-            // of that response are then not masked. The cast assumes every entry is an object, and
-            // a non-object entry would throw.
+            // of that response are then not masked. Non-object entries are skipped.
             if (clone.ContainsKey("result") &&
                 clone["result"] is JArray results)
             {
                 foreach (var jToken in results)
                 {
-                    LogFieldMasking.MaskJson((JObject)jToken);
+                    if (jToken is JObject jObject)
+                    {
+                        LogFieldMasking.MaskJson(jObject);
+                    }
                 }
             }
             else

@@ -78,7 +78,7 @@ namespace S4RestAPI
 		public S4Request()
 		{
 			//create a new intance of the logger and give it an ID based on the S4Requests global ID
-			logger = new RestApiSdkDotNetLogger(globalObjectID++);
+			logger = new RestApiSdkDotNetLogger(Interlocked.Increment(ref globalObjectID) - 1);
 		}
 
 		/// <summary>

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using Newtonsoft.Json;
 
 namespace S4RestAPI
 {
@@ -57,9 +58,16 @@ namespace S4RestAPI
 				// details from the API stay available through GetResponse().
 				string bodyString = response.Content.ReadAsStringAsync().Result;
 				httpStatusCode = (int) response.StatusCode;
-				// An empty body gives an empty object instead of passing "" to the JSON-parsing
-				// constructor.
-				Response = bodyString.Length > 0 ? new S4DynamicObject(bodyString) : new S4DynamicObject();
+				// An empty body, or one that is not JSON such as a gateway's error page, gives an
+				// empty object instead of passing it to the JSON-parsing constructor.
+				try
+				{
+					Response = bodyString.Length > 0 ? new S4DynamicObject(bodyString) : new S4DynamicObject();
+				}
+				catch (JsonReaderException)
+				{
+					Response = new S4DynamicObject();
+				}
 
 				Headers = new S4DynamicObject();
 				foreach (KeyValuePair<string, IEnumerable<string>> pair in response.Headers)

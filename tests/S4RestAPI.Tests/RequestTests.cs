@@ -142,13 +142,13 @@ public class RequestTests
     }
 
     /// <summary>
-    ///     Job 5: a sale answered 504 is looked up by its invoice, and the lookup's answer returned.
+    ///     Job 5: a sale answered 504, with a body that is not JSON, is looked up by its invoice, and the lookup's answer returned.
     /// </summary>
     [Fact]
     public void GatewayTimeoutOnASaleLooksTheInvoiceUp()
     {
         using var server = new LoopbackServer();
-        server.Answer(SalePath, 504, "{}");
+        server.Answer(SalePath, 504, "Gateway Timeout");
         server.Answer(InvoicePath, 200, Kept);
         var request = server.NewRequest(SalePath, S4Method.POST);
         request.SetRequest(Sale);
