@@ -207,7 +207,7 @@ namespace S4RestAPI
                         string fileName = logPath + ".dat";
                         int currDate;
                         DateTime utcTime = DateTime.UtcNow;
-                        TimeSpan span = (utcTime - new DateTime(1970, 1, 1, 0, 0, 0, 0));
+                        TimeSpan span = (utcTime - DateTime.UnixEpoch);
                         currDate = (int)span.TotalSeconds;
                         currDate = (currDate / 86400) * 86400; // Trim down to day
                         if (!File.Exists(fileName))

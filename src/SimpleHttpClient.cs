@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -162,7 +163,7 @@ namespace S4RestAPI
                 HttpResponseMessage httpResponse = postTask.GetAwaiter().GetResult();
 
                 response = new S4Response(httpResponse);
-                response.SetIsCommunicationError(response.IsCommunicationErrorCode() || response.GetHttpStatusCode() == 504);
+                response.SetIsCommunicationError(response.IsCommunicationErrorCode() || response.GetHttpStatusCode() == (int)HttpStatusCode.GatewayTimeout);
 
                 this.LogResponse(response, httpResponse);
 
@@ -172,7 +173,7 @@ namespace S4RestAPI
             {
                 logger.log(nameof(SimpleHttpClient), "POST - HttpRequestException: " + e.Message, S4LogVerbosity.Error);
                 response = new S4Response(e);
-                response.SetIsCommunicationError(response.IsCommunicationErrorCode() || response.GetHttpStatusCode() == 504);
+                response.SetIsCommunicationError(response.IsCommunicationErrorCode() || response.GetHttpStatusCode() == (int)HttpStatusCode.GatewayTimeout);
                 return response;
             }
             catch (TaskCanceledException e)
@@ -200,7 +201,7 @@ namespace S4RestAPI
                 HttpResponseMessage httpResponse = getTask.GetAwaiter().GetResult();
 
                 response = new S4Response(httpResponse);
-                response.SetIsCommunicationError(response.IsCommunicationErrorCode() || response.GetHttpStatusCode() == 504);
+                response.SetIsCommunicationError(response.IsCommunicationErrorCode() || response.GetHttpStatusCode() == (int)HttpStatusCode.GatewayTimeout);
 
                 this.LogResponse(response, httpResponse);
 
@@ -210,7 +211,7 @@ namespace S4RestAPI
             {
                 logger.log(nameof(SimpleHttpClient), "GET - HttpRequestException: " + e.Message, S4LogVerbosity.Error);
                 response = new S4Response(e);
-                response.SetIsCommunicationError(response.IsCommunicationErrorCode() || response.GetHttpStatusCode() == 504);
+                response.SetIsCommunicationError(response.IsCommunicationErrorCode() || response.GetHttpStatusCode() == (int)HttpStatusCode.GatewayTimeout);
                 return response;
             }
             catch (TaskCanceledException e)
@@ -239,7 +240,7 @@ namespace S4RestAPI
                 HttpResponseMessage httpResponse = deleteTask.GetAwaiter().GetResult();
 
                 response = new S4Response(httpResponse);
-                response.SetIsCommunicationError(response.IsCommunicationErrorCode() || response.GetHttpStatusCode() == 504);
+                response.SetIsCommunicationError(response.IsCommunicationErrorCode() || response.GetHttpStatusCode() == (int)HttpStatusCode.GatewayTimeout);
 
                 this.LogResponse(response, httpResponse);
 
@@ -249,7 +250,7 @@ namespace S4RestAPI
             {
                 logger.log(nameof(SimpleHttpClient), "DELETE - HttpRequestException: " + e.Message, S4LogVerbosity.Error);
                 response = new S4Response(e);
-                response.SetIsCommunicationError(response.IsCommunicationErrorCode() || response.GetHttpStatusCode() == 504);
+                response.SetIsCommunicationError(response.IsCommunicationErrorCode() || response.GetHttpStatusCode() == (int)HttpStatusCode.GatewayTimeout);
                 return response;
             }
             catch (TaskCanceledException e)
