@@ -334,8 +334,7 @@ public class S4DynamicObject: DynamicObject, IEnumerable
             }
         }
 
-        var obj = jObject;
-        if (obj[part] == null)
+        if (jObject[part] == null)
         {
             return false;
         }
@@ -350,32 +349,32 @@ public class S4DynamicObject: DynamicObject, IEnumerable
 
             // When the path ends on an indexed part, the index must be inside the array bounds. A
             // JSON null element still counts as set, because only a missing token is null here.
-            if (obj[part].Type == JTokenType.Array &&
+            if (jObject[part].Type == JTokenType.Array &&
                 indexToCheck >= 0 &&
-                indexToCheck < ((JArray)obj[part])?.Count &&
-                ((JArray)obj[part])[(int)indexToCheck] != null)
+                indexToCheck < ((JArray)jObject[part])?.Count &&
+                ((JArray)jObject[part])[(int)indexToCheck] != null)
                 return true;
 
             return false;
         }
 
-        switch (obj[part].Type)
+        switch (jObject[part].Type)
         {
             case JTokenType.Object:
-                return IsSetRecursive((JObject)obj[part], parts, ++index);
+                return IsSetRecursive((JObject)jObject[part], parts, ++index);
             case JTokenType.Array:
             {
                 // If an index is specified, get it and dive down to check for the rest of the nested parts
                 if (indexToCheck != null)
                 {
-                    if (obj[part].Type == JTokenType.Array &&
+                    if (jObject[part].Type == JTokenType.Array &&
                         indexToCheck >= 0 &&
-                        indexToCheck < ((JArray)obj[part]).Count &&
-                        ((JArray)obj[part])[(int)indexToCheck] != null)
+                        indexToCheck < ((JArray)jObject[part]).Count &&
+                        ((JArray)jObject[part])[(int)indexToCheck] != null)
                     {
                         // An indexed element that is a scalar or array cannot hold the rest of the
                         // path, so it falls through to false.
-                        if (((JArray)obj[part])[(int)indexToCheck] is JObject nestedJObject)
+                        if (((JArray)jObject[part])[(int)indexToCheck] is JObject nestedJObject)
                         {
                             return IsSetRecursive(nestedJObject, parts, ++index);
                         }
@@ -385,7 +384,7 @@ public class S4DynamicObject: DynamicObject, IEnumerable
                 }
 
                 // If no array index is specified, just check for nested parts
-                foreach (var jToken in (JArray)obj[part])
+                foreach (var jToken in (JArray)jObject[part])
                 {
                     if (jToken is JObject nestedJObject)
                     {
@@ -585,10 +584,9 @@ internal static class LogFieldMasking
     {
         var part = parts[index];
 
-        var obj = jObject;
         if (index == parts.Length - 1)
         {
-            if (obj[part] == null || obj[part].Type == JTokenType.Array || obj[part].Type == JTokenType.Object)
+            if (jObject[part] == null || jObject[part].Type == JTokenType.Array || jObject[part].Type == JTokenType.Object)
             {
                 return;
             }
@@ -596,26 +594,26 @@ internal static class LogFieldMasking
             // Only the last path part is masked. The scalar is swapped for a masked string, so
             // numbers and booleans end up as strings in the log output. Object and array values at
             // that spot are left as they are.
-            obj[part] = MaskString(((JValue)obj[part]).ToString(), maskingPattern);
+            jObject[part] = MaskString(((JValue)jObject[part]).ToString(), maskingPattern);
 
             return;
         }
 
-        if (obj[part] == null)
+        if (jObject[part] == null)
         {
             return;
         }
 
-        if (obj[part].Type == JTokenType.Object)
+        if (jObject[part].Type == JTokenType.Object)
         {
-            MaskJsonFieldRecursive((JObject)obj[part], parts, ++index, maskingPattern);
+            MaskJsonFieldRecursive((JObject)jObject[part], parts, ++index, maskingPattern);
         }
-        else if (obj[part].Type == JTokenType.Array)
+        else if (jObject[part].Type == JTokenType.Array)
         {
             // Arrays along the path fan out, so every object element gets masked. This is unlike
             // IsSetRecursive, which stops at the first object element. Non-object elements are
             // skipped.
-            foreach (var jToken in (JArray)obj[part])
+            foreach (var jToken in (JArray)jObject[part])
             {
                 if (jToken is JObject nestedJObject)
                 {

@@ -144,7 +144,7 @@ namespace S4RestAPI
             {
                 headerLogResponse += "\n" + kvp.Key + ": " + LogFieldMasking.MaskHeader(kvp.Key, kvp.Value.First());
             }
-            logger.log(nameof(SimpleHttpClient), string.Format("Response:\n{0}\n{1}", headerLogResponse, ((dynamic)response.GetResponse()).ToLog() ?? ""), S4LogVerbosity.Info);
+            logger.log(nameof(SimpleHttpClient), string.Format("Response:\n{0}\n{1}", headerLogResponse, response.GetResponse().ToLog() ?? ""), S4LogVerbosity.Info);
         }
 
         /// <summary>
